@@ -162,12 +162,14 @@ public static class ISubscribeContextExtensions
     /// 获取原始操作参数
     /// </summary>
     /// <typeparam name="TValue">参数类型</typeparam>
-    /// <param name="message">消息标头组</param>
-    public static TValue GetSourceParameter<TValue>(this TransportMessage message)
+    /// <param name="context">订阅上下文</param>
+    public static TValue GetSourceParameter<TValue>(this ISubscribeContext context)
     {
         // Blank values count as missing; otherwise the value is deserialized with CAP's configured
         // JSON options.
-        if (message.Headers.TryGetValue("cap-source-parameter", out var value) && !string.IsNullOrWhiteSpace(value))
+        if (context.Headers is not null
+            && context.Headers.TryGetValue("cap-source-parameter", out var value)
+            && !string.IsNullOrWhiteSpace(value))
         {
             var capService = App.GetService<IOptions<CapOptions>>();
             return JsonSerializer.Deserialize<TValue>(value, capService.Value.JsonSerializerOptions);

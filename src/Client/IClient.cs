@@ -1,0 +1,6 @@
+namespace RenneVik.Client;
+
+/// <summary>
+/// 客户端标记
+/// </summary>
+public interface IClient { }
