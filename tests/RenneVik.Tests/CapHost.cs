@@ -186,13 +186,18 @@ public class NoteClient(IServiceProvider provider) : BaseClient<NoteService>(pro
         SetAsync(service => service.HandleAsync(note, "local"), publisher => publisher.PublishAsync("test.note", note));
 }
 
-public class RemoteNoteClient(IServiceProvider provider) : BaseClient<IRemoteNotes>(provider, "notes")
+public interface ISaveClient
+{
+    Task<bool> SaveAsync(Func<ICapPublisher, Task> push, Func<Uri, Task<Response.Response>> remoting);
+}
+
+public class RemoteNoteClient(IServiceProvider provider) : BaseClient<IRemoteNotes>(provider, "notes"), ISaveClient
 {
     public Task<bool> SaveAsync(Func<ICapPublisher, Task> push, Func<Uri, Task<Response.Response>> remoting) =>
         SetAsync(_ => Task.FromResult(false), push, remoting);
 }
 
-public class PlainClient(IServiceProvider provider) : BaseClient(provider, "notes")
+public class PlainClient(IServiceProvider provider) : BaseClient(provider, "notes"), ISaveClient
 {
     public Task<bool> SaveAsync(Func<ICapPublisher, Task> push, Func<Uri, Task<Response.Response>> remoting) =>
         SetAsync(push, remoting);
