@@ -1,5 +1,6 @@
 // Stand-in for Furion's dependency markers and its AddInject start-up, which no registry here serves.
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Furion;
 using Furion.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -48,6 +49,7 @@ namespace Microsoft.Extensions.DependencyInjection
         /// Registers every non-abstract class marked ISingleton, IScoped or ITransient, found in the
         /// assemblies that use Furion, as itself and under its other interfaces.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static IServiceCollection AddInject(this IServiceCollection services)
         {
             services.Insert(0, ServiceDescriptor.Singleton<IHostedService, RootServicesSetter>());
