@@ -77,12 +77,12 @@ public class Target
     {
         // A separator counts only after the first character, so "@x" stays a plain name. The
         // full-width ＠ is accepted as well as '@'. For "a@b@c", only the first two segments are
-        // used: namespace "a", name "b".
+        // used: namespace "a", name "b". "a@" gives namespace "a" and no name.
         if (name.IndexOf('@') > 0 || name.IndexOf('＠') > 0)
         {
             // 名称被指定了消息处理的命名空间
             var ns = name.Split(['@', '＠'], StringSplitOptions.RemoveEmptyEntries);
-            return new Target(ns[0], ns[1]);
+            return new Target(ns[0], ns.Length > 1 ? ns[1] : String.Empty);
         }
         return new Target(String.Empty, name);
     }

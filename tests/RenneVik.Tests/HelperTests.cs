@@ -15,6 +15,7 @@ public class TargetTests
         Assert.Equal(("orders", "Handle", false, "orders@Handle"), (target.Namespace, target.Name, target.IsQueue, target.ToString()));
         Assert.Equal(("orders", "Handle"), (Target.Create("orders＠Handle").Namespace, Target.Create("orders＠Handle").Name));
         Assert.Equal(("a", "b"), (Target.Create("a@b@c").Namespace, Target.Create("a@b@c").Name));
+        Assert.Equal(("orders", null), (Target.Create("orders@").Namespace, Target.Create("orders@").Name));
         var plain = Target.Create("@x");
         Assert.Equal((null, "@x", "@x"), (plain.Namespace, plain.Name, plain.ToString()));
 
