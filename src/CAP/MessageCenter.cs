@@ -1,9 +1,7 @@
 using Furion;
 using Furion.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection;
 using RenneVik.Request;
 using System.Text.Json;
-using DotNetCore.CAP.Persistence;
 
 namespace RenneVik.CAP;
 
@@ -26,7 +24,6 @@ public static class MessageCenter
         // null.
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        var dataStorage = capPublisher.ServiceProvider.GetRequiredService<IDataStorage>();
         // No callback name or headers are passed, so the library's defaults apply to both.
         await capPublisher.PublishAsync(name, message, cancellationToken: cancellationToken);
     }
@@ -43,7 +40,6 @@ public static class MessageCenter
     {
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        var dataStorage = capPublisher.ServiceProvider.GetRequiredService<IDataStorage>();
         // The callback name is passed positionally to the library's PublishAsync, in the slot
         // after the message.
         await capPublisher.PublishAsync(name, message, callbackName, cancellationToken: cancellationToken);
@@ -61,7 +57,6 @@ public static class MessageCenter
     {
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        var dataStorage = capPublisher.ServiceProvider.GetRequiredService<IDataStorage>();
         // The headers dictionary goes to the library as given, and its values may be null.
         await capPublisher.PublishAsync(name, message, headers, cancellationToken: cancellationToken);
     }
@@ -78,7 +73,6 @@ public static class MessageCenter
     {
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        var dataStorage = capPublisher.ServiceProvider.GetRequiredService<IDataStorage>();
         // The library's delayed call takes the delay first, ahead of the name and message. This
         // overload differs from the others only by its TimeSpan parameter.
         await capPublisher.PublishDelayAsync(delayTime, name, message, cancellationToken: cancellationToken);
@@ -97,7 +91,6 @@ public static class MessageCenter
     {
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        var dataStorage = capPublisher.ServiceProvider.GetRequiredService<IDataStorage>();
         // The delay comes first and the callback name follows the message, matching the library's
         // delayed publish order.
         await capPublisher.PublishDelayAsync(delayTime, name, message, callbackName, cancellationToken: cancellationToken);
@@ -117,7 +110,6 @@ public static class MessageCenter
     {
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        var dataStorage = capPublisher.ServiceProvider.GetRequiredService<IDataStorage>();
         // The headers are passed to the library's delayed publish after the message.
         await capPublisher.PublishDelayAsync(delayTime, name, message, headers, cancellationToken: cancellationToken);
     }
@@ -138,9 +130,6 @@ public static class MessageCenter
     {
         ICapPublisher? capPublisher = GetPublisher();
         if (capPublisher == null) return;
-        // This overload uses GetService, so a missing IDataStorage registration yields null here
-        // rather than throwing.
-        var dataStorage = capPublisher.ServiceProvider.GetService<IDataStorage>();
         // The SyncResultRequest is published as a plain message, with no callback and no headers.
         await capPublisher.PublishAsync(name, message, cancellationToken: cancellationToken);
     }
@@ -153,7 +142,6 @@ public static class MessageCenter
     {
         // The project's ICapPublisher is resolved from the root provider, not the request scope,
         // so every overload shares the same root-level publisher instance.
-        var capPublisher = App.GetRequiredService<ICapPublisher>(App.RootServices);
-        return capPublisher;
+        return App.GetRequiredService<ICapPublisher>(App.RootServices);
     }
 }
